@@ -154,4 +154,14 @@ namespace PrintNdPdf417App
         /// </summary>
         public String Name { get; }
     }
+
+    /// <summary>
+    /// The printers found and the one selected at first; Default is null when none is known.
+    /// </summary>
+    public struct Printers
+    {
+        public Printer Default { get; set; }
+
+        public Printer[] List { get; set; }
+    }
 }

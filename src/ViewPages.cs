@@ -11,6 +11,7 @@ using System.Diagnostics;
 using ReactiveUI;
 using IO = System.IO;
 using ImageSharp = SixLabors.ImageSharp;
+using static SixLabors.ImageSharp.ImageExtensions;
 using AvaloniaImaging = Avalonia.Media.Imaging;
 using PdfSharp.Pdf;
 using PdfSharp.Drawing;
@@ -616,4 +617,11 @@ public class FittingScale : Scale
         }
     }
     public Fitting Value { get; private set; }
+}
+
+public enum Fitting
+{
+    FitWidth,
+    FitHeight,
+    FitWhole
 }
