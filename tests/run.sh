@@ -21,7 +21,8 @@ fi
 # A file device is refused unless cupsd allows it.
 if ! grep -q '^FileDevice Yes' /etc/cups/cups-files.conf; then
     echo 'FileDevice Yes' >> /etc/cups/cups-files.conf
-    pkill -x cupsd && sleep 1 || true
+    pkill -x cupsd || true
+    while pgrep -x cupsd >/dev/null; do sleep 0.2; done
 fi
 pgrep -x cupsd >/dev/null || cupsd
 for _ in $(seq 50); do
