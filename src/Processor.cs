@@ -67,8 +67,8 @@ namespace PrintNdPdf417
         {
             Progress?.Report($"Чтение {Path.GetFileName(dataFilePath)}");
 
-            new XmlDocument().Load(dataFilePath);
             var data = File.ReadAllBytes(dataFilePath);
+            new XmlDocument().Load(new MemoryStream(data));
 
             _parts.Clear();
 
