@@ -18,17 +18,21 @@ if [ ${#need[@]} -gt 0 ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${need[@]}"
 fi
 
+scheduler_running() { lpstat -r 2>/dev/null | grep -q 'scheduler is running'; }
+# A cupsd that is stopping holds its sockets until it is gone.
+cupsd_gone() { for _ in $(seq 50); do pgrep -x cupsd >/dev/null || break; sleep 0.2; done; }
+
 # A file device is refused unless cupsd allows it.
 if ! grep -q '^FileDevice Yes' /etc/cups/cups-files.conf; then
     echo 'FileDevice Yes' >> /etc/cups/cups-files.conf
     pkill -x cupsd || true
-    while pgrep -x cupsd >/dev/null; do sleep 0.2; done
+    cupsd_gone
 fi
-pgrep -x cupsd >/dev/null || cupsd
-for _ in $(seq 50); do
-    lpstat -r 2>/dev/null | grep -q 'scheduler is running' && break
-    sleep 0.2
-done
+if ! scheduler_running; then
+    cupsd_gone
+    cupsd
+    for _ in $(seq 50); do scheduler_running && break; sleep 0.2; done
+fi
 lpstat -v "$QUEUE" >/dev/null 2>&1 || lpadmin -p "$QUEUE" -E -v "file://$QUEUE_FILE" -m raw
 
 if [ -z "${DISPLAY:-}" ]; then
