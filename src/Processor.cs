@@ -3,6 +3,7 @@ using SixLabors.ImageSharp.PixelFormats;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Xml;
 using ZXing;
@@ -44,6 +45,15 @@ namespace PrintNdPdf417
         // Bytes become characters one to one and back, which byte compaction keeps.
         private static readonly Encoding SymbolEncoding = Encoding.Latin1;
 
+        private static readonly Dictionary<EncodeHintType, Object> SymbolHints = new Dictionary<EncodeHintType, Object>
+        {
+            [EncodeHintType.PDF417_COMPACTION] = Compaction.BYTE,
+            [EncodeHintType.CHARACTER_SET] = "ISO-8859-1",
+            [EncodeHintType.DISABLE_ECI] = true,
+            [EncodeHintType.MARGIN] = 0,
+            [EncodeHintType.PDF417_DIMENSIONS] = new Dimensions(1, MaxColumns, 3, 90),
+        };
+
         private readonly String _workingDirectory;
         private readonly List<Byte[]> _parts = new List<Byte[]>();
 
@@ -71,11 +81,7 @@ namespace PrintNdPdf417
             new XmlDocument().Load(new MemoryStream(data));
 
             _parts.Clear();
-
-            for (var offset = 0; offset < data.Length; offset += BytesPerPage)
-            {
-                _parts.Add(data.AsSpan(offset, Math.Min(BytesPerPage, data.Length - offset)).ToArray());
-            }
+            _parts.AddRange(data.Chunk(BytesPerPage));
 
             Document.FilePath = dataFilePath;
             Document.Title = title;
@@ -99,17 +105,9 @@ namespace PrintNdPdf417
 
         public String SaveImage(UInt32 pageNumber)
         {
-            var hints = new Dictionary<EncodeHintType, Object>
-            {
-                [EncodeHintType.PDF417_COMPACTION] = Compaction.BYTE,
-                [EncodeHintType.CHARACTER_SET] = "ISO-8859-1",
-                [EncodeHintType.DISABLE_ECI] = true,
-                [EncodeHintType.MARGIN] = 0,
-                [EncodeHintType.PDF417_DIMENSIONS] = new Dimensions(1, MaxColumns, 3, 90),
-            };
             var contents = SymbolEncoding.GetString(_parts[(Int32)pageNumber - 1]);
             var matrix = new PDF417Writer().encode(
-                contents, BarcodeFormat.PDF_417, PageWidth - 2 * PageMargin, PageHeight / 2, hints);
+                contents, BarcodeFormat.PDF_417, PageWidth - 2 * PageMargin, PageHeight / 2, SymbolHints);
 
             using var image = new Image<L8>(PageWidth, PageHeight, new L8(255));
             var left = (PageWidth - matrix.Width) / 2;
