@@ -108,10 +108,26 @@ namespace PrintNdPdf417App
             var arguments = Environment.GetCommandLineArgs();
 
             // Index 0 is the executable path. Switches are recognised in any position, and
-            // anything unrecognised is ignored.
+            // anything unrecognised is ignored. A switch that fails, such as an unknown encoding
+            // name, is reported once all of them, /hide-errors among them, are read.
+            Exception parameterError = null;
+
             for (int i = 1; i < arguments?.Length; i++)
             {
-                AnalyzeCommandLineParameter(arguments[i]);
+                try
+                {
+                    AnalyzeCommandLineParameter(arguments[i]);
+                }
+                catch (Exception ex)
+                {
+                    parameterError ??= ex;
+                }
+            }
+
+            if (parameterError is not null)
+            {
+                ReportRuntimeError(parameterError);
+                return;
             }
 
             // Without /output-encoding the current console encoding is applied again.
@@ -315,7 +331,9 @@ namespace PrintNdPdf417App
                 return;
             }
 
-            PageImagesGeneration(() =>
+            // The callback is posted to the UI thread, so printing goes back to the thread pool
+            // and the progress window's cancel button answers while it runs.
+            PageImagesGeneration(() => Task.Run(() =>
             {
                 try
                 {
@@ -332,7 +350,7 @@ namespace PrintNdPdf417App
                 {
                     ReportRuntimeError(ex);
                 }
-            });
+            }));
         }
 
         /// <summary>

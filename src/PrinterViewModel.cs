@@ -108,7 +108,7 @@ namespace PrintNdPdf417App
 
                 if (process.ExitCode != 0)
                 {
-                    var error = $"${process.StartInfo.FileName} {process.StartInfo.Arguments}" +
+                    var error = $"${process.StartInfo.FileName} {String.Join(' ', process.StartInfo.ArgumentList)}" +
                         $"\n{process.StandardError.ReadToEnd()}";
                     throw new ExternalException(error, process.ExitCode);
                 }

@@ -212,16 +212,19 @@ public class ViewPagesViewModel: ReactiveObject, IDisposable
         // A page number of 0 means no page has been selected yet.
         if (_currentPageNumber == 0 || _processor == null)
             return;
-        var imageSharp = LoadPageImage(_currentPageNumber, ImageSharp.Image.Load);
+        using var imageSharp = LoadPageImage(_currentPageNumber, ImageSharp.Image.Load);
         
         using var stream = new IO.MemoryStream();
         // Re-encodes as 24-bit RGB PNG so the Avalonia bitmap always gets one format, whatever the
         // source pixel format. Any alpha channel is dropped.
-        imageSharp.CloneAs<ImageSharp.PixelFormats.Rgb24>().Save(stream, new ImageSharp.Formats.Png.PngEncoder());
+        using var rgbImage = imageSharp.CloneAs<ImageSharp.PixelFormats.Rgb24>();
+        rgbImage.Save(stream, new ImageSharp.Formats.Png.PngEncoder());
         // Save leaves the stream at its end, so it must be rewound before the bitmap reads it.
         stream.Seek(0, IO.SeekOrigin.Begin);
 
+        var previousPageImage = _currentPageImage;
         CurrentPageImage = new AvaloniaImaging.Bitmap(stream);
+        previousPageImage?.Dispose();
         // Re-runs the ShowPageScale setter so the display size is recomputed for the new image,
         // with a floor of 10 percent.
         ShowPageScale = uint.Max(10, ShowPageScale);
@@ -420,7 +423,7 @@ public class ViewPagesViewModel: ReactiveObject, IDisposable
                 else if (process.ExitCode != 0) { 
                     // The message carries the shell's standard error output along with the exit
                     // code.
-                    throw new ExternalException($"{graphFilesDirectory}${process.StartInfo.FileName} {process.StartInfo.Arguments}\n{process.StandardError.ReadToEnd()}", process.ExitCode);
+                    throw new ExternalException($"{graphFilesDirectory}${process.StartInfo.FileName} {string.Join(' ', process.StartInfo.ArgumentList)}\n{process.StandardError.ReadToEnd()}", process.ExitCode);
                 }
             }
             catch (OperationCanceledException) { throw; }

@@ -50,6 +50,15 @@ namespace PrintNdPdf417App.Tests
         }
 
         [Fact]
+        public void UnknownOutputEncodingExitsWithError()
+        {
+            var (exitCode, standardError) = Run("/nonexistent/data.xml", "/output-encoding:no-such-encoding", "/hide-errors");
+
+            Assert.Equal(2, exitCode);
+            Assert.Contains("no-such-encoding", Encoding.UTF8.GetString(standardError));
+        }
+
+        [Fact]
         public void MissingDataFileExitsWithError()
         {
             var (exitCode, standardError) = Run("/nonexistent/data.xml", "/hide-errors");

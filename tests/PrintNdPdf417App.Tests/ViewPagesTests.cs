@@ -1,5 +1,6 @@
 using Avalonia.Headless.XUnit;
 using PdfSharp.Pdf.IO;
+using SixLabors.ImageSharp.Diagnostics;
 using System;
 using System.IO;
 using Xunit;
@@ -46,6 +47,23 @@ namespace PrintNdPdf417App.Tests
 
             Assert.Equal(1u, viewModel.CurrentPageNumber);
             Assert.Equal(firstPage, EncodedPageImage(viewModel));
+        }
+
+        [AvaloniaFact]
+        public void ShowingPagesLeavesNoImageToTheFinalizer()
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            var undisposed = MemoryDiagnostics.TotalUndisposedAllocationCount;
+
+            using (var viewModel = OpenViewer())
+            {
+                viewModel.MoveToNextPage();
+            }
+
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal(undisposed, MemoryDiagnostics.TotalUndisposedAllocationCount);
         }
 
         [AvaloniaFact]
