@@ -7,6 +7,16 @@ using Xunit;
 
 namespace PrintNdPdf417App.Tests
 {
+    /// <summary>
+    /// Runs alone, since MemoryDiagnostics counts the undisposed ImageSharp buffers of the whole
+    /// process.
+    /// </summary>
+    [CollectionDefinition(nameof(ViewPagesTests), DisableParallelization = true)]
+    public class ViewPagesTestsCollection
+    {
+    }
+
+    [Collection(nameof(ViewPagesTests))]
     public class ViewPagesTests
     {
         private static ViewPagesViewModel OpenViewer() =>
@@ -50,10 +60,8 @@ namespace PrintNdPdf417App.Tests
         }
 
         [AvaloniaFact]
-        public void ShowingPagesLeavesNoImageToTheFinalizer()
+        public void ShowingPagesLeavesNoImageUndisposed()
         {
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             var undisposed = MemoryDiagnostics.TotalUndisposedAllocationCount;
 
             using (var viewModel = OpenViewer())
@@ -61,8 +69,6 @@ namespace PrintNdPdf417App.Tests
                 viewModel.MoveToNextPage();
             }
 
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             Assert.Equal(undisposed, MemoryDiagnostics.TotalUndisposedAllocationCount);
         }
 
