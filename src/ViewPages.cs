@@ -85,14 +85,14 @@ public class ViewPagesViewModel: ReactiveObject, IDisposable
         set {
             // Index 0 is always the SpecialScale from CreateListAllItems. It mirrors the current
             // zoom, so a value missing from the fixed list still has an entry to show.
-            if (ScaleListAllItems[0] is SpecialScale list_item) {
-                list_item.Value = value;
+            if (ScaleListAllItems[0] is SpecialScale specialItem) {
+                specialItem.Value = value;
             }
             if (_currentPageImage != null) {
                 // Display size is the bitmap size times the percentage. For example, 800 px wide
                 // at 150 gives 1200.
-                ShowPageWidth  = (int)((double)(_currentPageImage.Size.Width)  * (double)(value) / 100d);
-                ShowPageHeight = (int)((double)(_currentPageImage.Size.Height) * (double)(value) / 100d);
+                ShowPageWidth  = (int)(_currentPageImage.Size.Width  * value / 100d);
+                ShowPageHeight = (int)(_currentPageImage.Size.Height * value / 100d);
             }  
             this.RaiseAndSetIfChanged(ref _scaleImage, value);
         }
