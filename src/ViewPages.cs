@@ -391,10 +391,10 @@ public class ViewPagesViewModel: ReactiveObject, IDisposable
             var graphFilesDirectory = IO.Path.GetDirectoryName(imageFilePath)!;
             // Gives a pattern such as "*.ext". Bash expands it in the working directory in sorted
             // order, so every file with that extension there is printed.
-            var graphFilesExtension = '*' + IO.Path.GetExtension(imageFilePath); // Будут печататься только страницы на диске.
+            var graphFilesPattern = '*' + IO.Path.GetExtension(imageFilePath); // Будут печататься только страницы на диске.
             // The printer and title are single-quoted; the pattern is left unquoted so the shell
             // expands it.
-            var arguments = $"lp -d {EscapeBashArgument(printerName)} -t {EscapeBashArgument(documentName)} {graphFilesExtension}";
+            var arguments = $"lp -d {EscapeBashArgument(printerName)} -t {EscapeBashArgument(documentName)} {graphFilesPattern}";
             try {
                 // Запуск печати.
                 var startInfo = new ProcessStartInfo {
@@ -419,7 +419,7 @@ public class ViewPagesViewModel: ReactiveObject, IDisposable
                 if (cancelled)
                     throw new OperationCanceledException();
                 else if (!process.HasExited)
-                    throw new TimeoutException($"Превышено время, отведённое на выполнение операции.");
+                    throw new TimeoutException("Превышено время, отведённое на выполнение операции.");
                 else if (process.ExitCode != 0) { 
                     // The message carries the shell's standard error output along with the exit
                     // code.
