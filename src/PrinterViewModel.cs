@@ -46,7 +46,7 @@ namespace PrintNdPdf417App
         {
             var printers = default(Printers);
             PrinterSettings defaultSettings = new();
-            String systemdefault = defaultSettings.PrinterName;
+            String systemDefault = defaultSettings.PrinterName;
 
             var toAdd = new System.Collections.Generic.List<Printer>();
 
@@ -56,7 +56,7 @@ namespace PrintNdPdf417App
 
                 toAdd.Add(printer);
 
-                if (printerName == systemdefault)
+                if (printerName == systemDefault)
                 {
                     printers.Default = printer;
                 }
